@@ -97,7 +97,7 @@ namespace MTSP
         private static System.Drawing.Color[] NameColor;
         private static System.Drawing.Color[] StateRectColor;
 
-        private static MainForm.SERVER_MODE ServerMode;
+        internal static MainForm.SERVER_MODE ServerMode;
         private static MainForm.LIST_VIEW ListView;
         private static string ReplayFilePath;
 
@@ -1493,6 +1493,1398 @@ namespace MTSP
                         e.Effect = DragDropEffects.All;
                     }
                 }
+            }
+        }
+
+        internal static bool HideNames;
+        private static bool DebugMode;
+        private static uint DelaySetting;
+        private static IPEndPoint HostEP;
+        private static Process GameProcess;
+        private static bool WatchEnded;
+
+        private void MainForm_Load(object sender, EventArgs e)
+        {
+            TalkMessageColor = Color.Black;
+            SystemMessageColor = Color.Green;
+            ErrorMessageColor = Color.Red;
+            DebugMessageColor = Color.Gray;
+            NameColor = new Color[] { Color.Blue, Color.Black };
+            StateRectColor = new Color[] { Color.LightGray, Color.LightPink, Color.LightSkyBlue };
+
+            ChatHistory = new System.Collections.Generic.List<string>();
+            MemberList = new System.Collections.Generic.List<MainForm.MemberInfo>();
+            SpectatorList = new System.Collections.Generic.List<SpectatorInfo>();
+            // About 18 minutes of both players' inputs at 60 frames a second.
+            InputHistory = new ushort[1 << 17];
+            WatchHistory = new ushort[1 << 17];
+            AllowWatch = toolStripMenuItemAllowSpectator.Checked;
+            Settings.Load();
+        }
+
+        private void MainForm_Shown(object sender, EventArgs e)
+        {
+            Restart();
+        }
+
+        private void MainForm_FormClosing(object sender, FormClosingEventArgs e)
+        {
+            IsFormClosing = true;
+            AfterCloseUDP = true;
+        }
+
+        private void MainForm_FormClosed(object sender, FormClosedEventArgs e)
+        {
+            QuitWatch(true);
+            QuitGame();
+            CloseUdp(true);
+        }
+
+        private void MainForm_DragDrop(object sender, DragEventArgs e)
+        {
+            string[] files = (string[])e.Data.GetData(DataFormats.FileDrop, false);
+
+            if (Path.GetExtension(files[0]).ToLower() == ".mtr")
+            {
+                ReplayFilePath = files[0];
+                StartGame(3u);
+                return;
+            }
+            Settings.Game = files[0];
+            Settings.Save();
+            WriteMessage("Game executable set: " + files[0] + "\n", SystemMessageColor);
+        }
+
+        private void textBoxInput_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.KeyCode == Keys.Up || e.KeyCode == Keys.Down)
+            {
+                // ChatHistoryNumber runs from 0 to ChatHistory.Count, the empty line after the last.
+                ChatHistoryNumber = Math.Max(0, Math.Min(ChatHistory.Count, ChatHistoryNumber + (e.KeyCode == Keys.Up ? -1 : 1)));
+                textBoxInput.Text = ChatHistoryNumber < ChatHistory.Count ? ChatHistory[ChatHistoryNumber] : string.Empty;
+                textBoxInput.SelectionStart = textBoxInput.TextLength;
+                e.Handled = true;
+                return;
+            }
+            if (e.KeyCode != Keys.Enter)
+            {
+                return;
+            }
+
+            e.SuppressKeyPress = true;
+            string text = textBoxInput.Text;
+            textBoxInput.Clear();
+            if (text.Trim().Length == 0)
+            {
+                return;
+            }
+            ChatHistory.Add(text);
+            ChatHistoryNumber = ChatHistory.Count;
+
+            if (text.StartsWith("/"))
+            {
+                RunCommand(text.Trim().ToLower());
+                return;
+            }
+
+            WriteMessage(MemberList[0].NAME + ": " + text + "\n", TalkMessageColor);
+            SendLobby(Packet(5, w => { w.Write(MemberList[0].ID); w.Write(text); }));
+        }
+
+        private void RunCommand(string command)
+        {
+            switch (command)
+            {
+                case "/help":
+                    WriteCommandList();
+                    break;
+                case "/clear":
+                    richTextBoxLog.Clear();
+                    break;
+                case "/log":
+                    toolStripMenuItemSaveLog_Click(this, EventArgs.Empty);
+                    break;
+                case "/debug":
+                    DebugMode = !DebugMode;
+                    WriteMessage(DebugMode ? "Debug mode on.\n" : "Debug mode off.\n", SystemMessageColor);
+                    break;
+                case "/vs":
+                    Challenge(-1);
+                    break;
+                case "/game":
+                    StartGame(0u);
+                    break;
+                case "/replay":
+                    toolStripMenuItemReplay_Click(this, EventArgs.Empty);
+                    break;
+                case "/quit":
+                    if (GameThread == null || !GameThread.IsAlive)
+                    {
+                        WriteMessage("No game is running.\n", ErrorMessageColor);
+                    }
+                    QuitGame();
+                    break;
+                case "/restart":
+                    Restart();
+                    break;
+                case "/rest":
+                    if (MemberList[0].STATE > 1u)
+                    {
+                        WriteMessage("You can't rest in a match or while spectating.\n", ErrorMessageColor);
+                        break;
+                    }
+                    ChangeState((byte)(MemberList[0].STATE ^ 1u));
+                    WriteMessage(MemberList[0].STATE == 1u ? "Resting.\n" : "Free to be challenged.\n", SystemMessageColor);
+                    break;
+                case "/list":
+                    ChangeListView(true);
+                    break;
+                case "/leave":
+                    CloseUdp(true);
+                    WriteMessage("You left the lobby.\n", SystemMessageColor);
+                    break;
+                case "/exit":
+                    Close();
+                    break;
+                default:
+                    WriteMessage("Unknown command: " + command + "\n", ErrorMessageColor);
+                    break;
+            }
+        }
+
+        private void toolStripMenuItemSaveLog_Click(object sender, EventArgs e)
+        {
+            using (SaveFileDialog dialog = new SaveFileDialog())
+            {
+                dialog.Filter = "Rich Text Format (*.rtf)|*.rtf";
+                dialog.FileName = DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".rtf";
+                if (dialog.ShowDialog(this) == DialogResult.OK)
+                {
+                    richTextBoxLog.SaveFile(dialog.FileName, RichTextBoxStreamType.RichText);
+                }
+            }
+        }
+
+        private void ResetDelay(uint delay)
+        {
+            DelaySetting = delay;
+            foreach (ToolStripItem item in toolStripMenuItemDelay.DropDownItems)
+            {
+                ToolStripMenuItem menuItem = item as ToolStripMenuItem;
+                if (menuItem != null)
+                {
+                    menuItem.Checked = menuItem.Text == (delay == 0u ? "Auto" : delay.ToString());
+                }
+            }
+        }
+
+        private void toolStripMenuItemRecordReplay_Click(object sender, EventArgs e)
+        {
+            toolStripMenuItemRecordReplay.Checked = !toolStripMenuItemRecordReplay.Checked;
+        }
+
+        private void toolStripMenuItemAfterRest_Click(object sender, EventArgs e)
+        {
+            toolStripMenuItemAfterRest.Checked = !toolStripMenuItemAfterRest.Checked;
+        }
+
+        private void toolStripMenuItemAllowSpectator_Click(object sender, EventArgs e)
+        {
+            toolStripMenuItemAllowSpectator.Checked = !toolStripMenuItemAllowSpectator.Checked;
+            AllowWatch = toolStripMenuItemAllowSpectator.Checked;
+            if (!AllowWatch)
+            {
+                Monitor.Enter(SpectatorList);
+                try
+                {
+                    foreach (SpectatorInfo spectator in SpectatorList)
+                    {
+                        Send(new byte[] { 15 }, spectator.IP_EP);
+                    }
+                    SpectatorList.Clear();
+                }
+                finally
+                {
+                    Monitor.Exit(SpectatorList);
+                }
+            }
+        }
+
+        private void listBoxMember_MouseMove(object sender, MouseEventArgs e)
+        {
+            int i = listBoxMember.IndexFromPoint(e.Location);
+            string tip = string.Empty;
+
+            // The tip shows what the row doesn't: the name in the comments view, else the comment.
+            if (i >= 0 && i < MemberList.Count)
+            {
+                tip = ListView == MainForm.LIST_VIEW.LIST_COMMENT_FIRST ? MemberList[i].NAME : MemberList[i].COMMENT;
+            }
+            if (toolTipMember.GetToolTip(listBoxMember) != tip)
+            {
+                toolTipMember.SetToolTip(listBoxMember, tip);
+            }
+        }
+
+        private void listBoxMember_MouseDoubleClick(object sender, MouseEventArgs e)
+        {
+            int i = listBoxMember.IndexFromPoint(e.Location);
+            if (i >= 0)
+            {
+                listBoxMember.SelectedIndex = i;
+                toolStripMenuItemVS_Click(sender, e);
+            }
+        }
+
+        private void toolStripMenuItemVS_Click(object sender, EventArgs e)
+        {
+            if (listBoxMember.SelectedIndex == -1)
+            {
+                return;
+            }
+            // In the hidden-names view, and on the player's own row, a random free member is chosen.
+            if (ListView == MainForm.LIST_VIEW.LIST_COMMENT_ONLY || listBoxMember.SelectedIndex == 0)
+            {
+                Challenge(-1);
+            }
+            else
+            {
+                Challenge(listBoxMember.SelectedIndex);
+            }
+        }
+
+        /// <summary>
+        /// Puts the local player in MemberList[0] and, unless offline, opens UDP (the host on its
+        /// port, a member on any free port), starts receiving and, as a member, sends the join.
+        /// </summary>
+        private void Begin()
+        {
+            MainForm.MemberInfo self = new MainForm.MemberInfo();
+            self.NAME = Settings.Name;
+            self.COMMENT = Settings.Comment;
+            self.TYPE = (byte)(ServerMode == MainForm.SERVER_MODE.CLIENT ? 1 : 0);
+            if (ServerMode == MainForm.SERVER_MODE.SERVER && HideNames)
+            {
+                ListView = MainForm.LIST_VIEW.LIST_COMMENT_ONLY;
+            }
+            MemberList.Add(self);
+            AddListView(ref self);
+
+            if (ServerMode == MainForm.SERVER_MODE.OFFLINE)
+            {
+                WriteMessage("Offline: no lobby. The game and replays still work.\n", SystemMessageColor);
+                return;
+            }
+
+            try
+            {
+                if (ServerMode == MainForm.SERVER_MODE.CLIENT)
+                {
+                    HostEP = new IPEndPoint(Array.Find(Dns.GetHostAddresses(Settings.Address), a => a.AddressFamily == AddressFamily.InterNetwork), Settings.Port);
+                }
+                UDP = new UdpClient(ServerMode == MainForm.SERVER_MODE.SERVER ? Settings.Port : 0);
+            }
+            catch (Exception ex)
+            {
+                WriteMessage("Can't open the connection: " + ex.Message + "\n", ErrorMessageColor);
+                return;
+            }
+            AfterCloseUDP = false;
+            UDP.BeginReceive(new AsyncCallback(ReceivePackets), UDP);
+
+            if (ServerMode == MainForm.SERVER_MODE.SERVER)
+            {
+                IDCounter = 0;
+                ServerName = HideNames ? "◆" : Settings.Name;
+                Text = "MTSP - " + ServerName;
+                WriteMessage("Hosting a lobby on port " + Settings.Port + ".\n", SystemMessageColor);
+                return;
+            }
+
+            Send(Packet(2, w => { w.Write(self.NAME); w.Write(self.COMMENT); }), HostEP);
+            WriteMessage("Joining " + HostEP + "...\n", SystemMessageColor);
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+            UdpClient udp = UDP;
+            timer.Interval = 5000;
+            timer.Tick += delegate
+            {
+                timer.Dispose();
+                if (UDP == udp && ServerName == null)
+                {
+                    WriteMessage("The host didn't answer. You are offline.\n", ErrorMessageColor);
+                    CloseUdp(false);
+                }
+            };
+            timer.Start();
+        }
+
+        /// <summary>
+        /// With send_packet true, tells the others that this member leaves, then closes the socket
+        /// and keeps only the local row.
+        /// </summary>
+        private void CloseUdp(bool send_packet)
+        {
+            if (UDP == null)
+            {
+                return;
+            }
+            if (send_packet)
+            {
+                SendLobby(Packet(7, w => w.Write(MemberList[0].ID)));
+            }
+
+            AfterCloseUDP = true;
+            UDP.Close();
+            UDP = null;
+            AfterCloseUDP = IsFormClosing;
+            ServerName = null;
+            Text = "MTSP";
+
+            Monitor.Enter(MemberList);
+            try
+            {
+                while (MemberList.Count > 1)
+                {
+                    MemberList.RemoveAt(1);
+                    listBoxMember.Items.RemoveAt(1);
+                }
+            }
+            finally
+            {
+                Monitor.Exit(MemberList);
+            }
+        }
+
+        private delegate void ChangeStateDelegate(byte state);
+
+        /// <summary>
+        /// Sets the local player's state, redraws its row and tells the others.
+        /// </summary>
+        protected void ChangeState(byte state)
+        {
+            if (InvokeRequired)
+            {
+                Invoke(new MainForm.ChangeStateDelegate(ChangeState), state);
+                return;
+            }
+            MemberList[0].STATE = state;
+            listBoxMember.Invalidate();
+            SendLobby(Packet(6, w => { w.Write(MemberList[0].ID); w.Write(state); }));
+        }
+
+        private static byte[] Packet(byte number, Action<BinaryWriter> write)
+        {
+            using (MemoryStream stream = new MemoryStream())
+            using (BinaryWriter bw = new BinaryWriter(stream))
+            {
+                bw.Write(number);
+                write(bw);
+                bw.Flush();
+                return stream.ToArray();
+            }
+        }
+
+        private static void Send(byte[] datagram, IPEndPoint ep)
+        {
+            UdpClient udp = UDP;
+            if (udp == null)
+            {
+                return;
+            }
+            try
+            {
+                udp.BeginSend(datagram, datagram.Length, ep, new AsyncCallback(SendPackets), udp);
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+        }
+
+        /// <summary>
+        /// A lobby message goes from a member to the host, and from the host to every member.
+        /// </summary>
+        private void SendLobby(byte[] datagram)
+        {
+            if (UDP == null)
+            {
+                return;
+            }
+            if (ServerMode == MainForm.SERVER_MODE.SERVER)
+            {
+                PacketSendAllMember(ref datagram, MemberList[0].ID);
+            }
+            else
+            {
+                Send(datagram, HostEP);
+            }
+        }
+
+        private static void WriteMember(BinaryWriter bw, MainForm.MemberInfo member)
+        {
+            bw.Write(member.ID);
+            bw.Write(member.NAME);
+            bw.Write(member.COMMENT);
+            bw.Write(member.TYPE);
+            bw.Write((byte)member.STATE);
+            // The host's own entry has no endpoint: the receiver takes the one it heard from.
+            bw.Write(member.IP_EP == null ? string.Empty : member.IP_EP.Address.ToString());
+            bw.Write(member.IP_EP == null ? 0 : member.IP_EP.Port);
+        }
+
+        private static MainForm.MemberInfo ReadMember(BinaryReader br, IPEndPoint remote)
+        {
+            MainForm.MemberInfo member = new MainForm.MemberInfo();
+            member.ID = br.ReadUInt16();
+            member.NAME = br.ReadString();
+            member.COMMENT = br.ReadString();
+            member.TYPE = br.ReadByte();
+            member.STATE = br.ReadByte();
+            string address = br.ReadString();
+            int port = br.ReadInt32();
+            member.IP_EP = address.Length == 0 ? remote : new IPEndPoint(IPAddress.Parse(address), port);
+            return member;
+        }
+
+        private void AddMember(MainForm.MemberInfo member)
+        {
+            Monitor.Enter(MemberList);
+            try
+            {
+                MemberList.Add(member);
+                AddListView(ref member);
+            }
+            finally
+            {
+                Monitor.Exit(MemberList);
+            }
+        }
+
+        /// <summary>The row of the member with this ID (the local row 0 aside), or -1.</summary>
+        private static int FindMember(uint id)
+        {
+            return MemberList.FindIndex(1, m => m.ID == id);
+        }
+
+        private static int FindMember(IPEndPoint ep)
+        {
+            return MemberList.FindIndex(1, m => ep.Equals(m.IP_EP));
+        }
+
+        // Wire messages: byte 0 is the message number; numbers little-endian, text UTF-8.
+        //  0 ping, answered at once by 1 pong (one byte each)
+        //  2 join: name, comment (a member to the host)
+        //  3 welcome: the member's ID, the lobby's name, whether names are hidden, the member
+        //    count, then the members (the host to a new member)
+        //  4 member joined: the member (the host to the others)
+        //  5 chat: sender's ID, text
+        //  6 state: member's ID, state
+        //  7 leave: member's ID
+        //  8 challenge: challenger's ID; 9 answer: 1 accepts, 0 refuses
+        // 10 delay ping, 11 delay pong: sequence; 12 match start: DELAY
+        // 13 match input: L_FRAME, then DELAY + 1 inputs (LocalInput); 14 match end
+        // 15 spectating refused or ended by the player
+        // 16 match for spectators: P1ID, P2ID, whether the match has ended, first frame, count,
+        //    then that many InputHistory entries
+        // 17 spectator's acknowledgement: its ID, the entries it holds
+        // 27 spectate request: sender's ID; 30 stop spectating: sender's ID
+        private void ReceivePackets(IAsyncResult asyncResult)
+        {
+            UdpClient udp = (UdpClient)asyncResult.AsyncState;
+            IPEndPoint remote = null;
+            byte[] data = null;
+
+            try
+            {
+                data = udp.EndReceive(asyncResult, ref remote);
+            }
+            catch (ObjectDisposedException)
+            {
+                return;
+            }
+            catch (SocketException)
+            {
+            }
+            if (AfterCloseUDP || udp != UDP)
+            {
+                return;
+            }
+
+            try
+            {
+                if (data != null && data.Length > 0)
+                {
+                    Receive(data, remote);
+                }
+                udp.BeginReceive(new AsyncCallback(ReceivePackets), udp);
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+            catch (Exception ex)
+            {
+                Module1.WriteErrorLog(ex.ToString(), "Receive");
+                udp.BeginReceive(new AsyncCallback(ReceivePackets), udp);
+            }
+        }
+
+        /// <summary>
+        /// Ping, match and spectating data are handled on the receiving thread; the rest change the
+        /// list or the forms and go to the UI thread.
+        /// </summary>
+        private void Receive(byte[] data, IPEndPoint remote)
+        {
+            switch (data[0])
+            {
+                case 0:
+                    Send(new byte[] { 1 }, remote);
+                    return;
+                case 10:
+                    Send(new byte[] { 11, data[1] }, remote);
+                    return;
+                case 11:
+                case 13:
+                case 14:
+                    ReceiveVersus(data, remote);
+                    return;
+                case 16:
+                    ReceiveWatch(data, remote);
+                    return;
+                case 17:
+                    Monitor.Enter(SpectatorList);
+                    try
+                    {
+                        SpectatorInfo spectator = SpectatorList.Find(s => s.ID == BitConverter.ToUInt16(data, 1));
+                        if (spectator != null)
+                        {
+                            spectator.FRAME = Math.Max(spectator.FRAME, BitConverter.ToUInt32(data, 3));
+                        }
+                    }
+                    finally
+                    {
+                        Monitor.Exit(SpectatorList);
+                    }
+                    return;
+            }
+            BeginInvoke(new Action(() => ReceiveLobby(data, remote)));
+        }
+
+        private void ReceiveLobby(byte[] data, IPEndPoint remote)
+        {
+            BinaryReader br = new BinaryReader(new MemoryStream(data, 1, data.Length - 1));
+            MainForm.MemberInfo member;
+            ushort id;
+            int i;
+
+            if (DebugMode)
+            {
+                WriteMessage("Received message " + data[0] + " (" + data.Length + " bytes) from " + remote + "\n", DebugMessageColor);
+            }
+
+            switch (data[0])
+            {
+                case 1:
+                    i = FindMember(remote);
+                    if (i > 0)
+                    {
+                        WriteMessage("Ping " + MemberList[i].NAME + ": " + (Module1.timeGetTime() - Ping) + " ms\n", SystemMessageColor);
+                    }
+                    break;
+                case 2:
+                    if (ServerMode != MainForm.SERVER_MODE.SERVER || FindMember(remote) > 0)
+                    {
+                        break;
+                    }
+                    member = new MainForm.MemberInfo();
+                    member.ID = ++IDCounter;
+                    member.NAME = br.ReadString();
+                    member.COMMENT = br.ReadString();
+                    member.TYPE = 1;
+                    member.IP_EP = remote;
+                    Send(Packet(3, w =>
+                    {
+                        w.Write(member.ID);
+                        w.Write(ServerName);
+                        w.Write(ListView == MainForm.LIST_VIEW.LIST_COMMENT_ONLY);
+                        w.Write(MemberList.Count);
+                        MemberList.ForEach(m => WriteMember(w, m));
+                    }), remote);
+                    byte[] joined = Packet(4, w => WriteMember(w, member));
+                    PacketSendAllMember(ref joined, member.ID);
+                    AddMember(member);
+                    WriteMessage(listBoxMember.Items[MemberList.Count - 1] + " joined.\n", SystemMessageColor);
+                    break;
+                case 3:
+                    if (ServerMode != MainForm.SERVER_MODE.CLIENT || ServerName != null)
+                    {
+                        break;
+                    }
+                    MemberList[0].ID = br.ReadUInt16();
+                    ServerName = br.ReadString();
+                    Text = "MTSP - " + ServerName;
+                    if (br.ReadBoolean())
+                    {
+                        ListView = MainForm.LIST_VIEW.LIST_COMMENT_ONLY;
+                        listBoxMember.Items[0] = "◆";
+                    }
+                    for (int n = br.ReadInt32(); n > 0; n--)
+                    {
+                        member = ReadMember(br, remote);
+                        if (member.ID != MemberList[0].ID)
+                        {
+                            AddMember(member);
+                        }
+                    }
+                    WriteMessage("Joined the lobby " + ServerName + ".\n", SystemMessageColor);
+                    break;
+                case 4:
+                    AddMember(ReadMember(br, remote));
+                    WriteMessage(listBoxMember.Items[MemberList.Count - 1] + " joined.\n", SystemMessageColor);
+                    break;
+                case 5:
+                    i = FindMember(id = br.ReadUInt16());
+                    if (i > 0)
+                    {
+                        WriteMessage(MemberList[i].NAME + ": " + br.ReadString() + "\n", TalkMessageColor);
+                        RelayLobby(data, id);
+                    }
+                    break;
+                case 6:
+                    i = FindMember(id = br.ReadUInt16());
+                    if (i > 0)
+                    {
+                        MemberList[i].STATE = br.ReadByte();
+                        listBoxMember.Invalidate();
+                        RelayLobby(data, id);
+                    }
+                    break;
+                case 7:
+                    id = br.ReadUInt16();
+                    if (ServerMode == MainForm.SERVER_MODE.CLIENT && id == 0)
+                    {
+                        WriteMessage("The host left the lobby.\n", SystemMessageColor);
+                        Restart();
+                        break;
+                    }
+                    i = FindMember(id);
+                    if (i > 0)
+                    {
+                        WriteMessage(listBoxMember.Items[i] + " left.\n", SystemMessageColor);
+                        Monitor.Enter(MemberList);
+                        try
+                        {
+                            MemberList.RemoveAt(i);
+                            listBoxMember.Items.RemoveAt(i);
+                        }
+                        finally
+                        {
+                            Monitor.Exit(MemberList);
+                        }
+                        RelayLobby(data, id);
+                    }
+                    break;
+                case 8:
+                    ReceiveChallenge(BitConverter.ToUInt16(data, 1), remote);
+                    break;
+                case 9:
+                case 12:
+                    ReceiveVersus(data, remote);
+                    break;
+                case 15:
+                    if (remote.Equals(WatchTarget))
+                    {
+                        WriteMessage("Spectating was refused.\n", ErrorMessageColor);
+                        QuitWatch(false);
+                    }
+                    break;
+                case 27:
+                    ReceiveWatchRequest(BitConverter.ToUInt16(data, 1), remote);
+                    break;
+                case 30:
+                    Monitor.Enter(SpectatorList);
+                    try
+                    {
+                        SpectatorList.RemoveAll(s => s.ID == BitConverter.ToUInt16(data, 1));
+                    }
+                    finally
+                    {
+                        Monitor.Exit(SpectatorList);
+                    }
+                    break;
+            }
+        }
+
+        private void RelayLobby(byte[] data, ushort id)
+        {
+            if (ServerMode == MainForm.SERVER_MODE.SERVER)
+            {
+                PacketSendAllMember(ref data, id);
+            }
+        }
+
+        /// <summary>
+        /// Runs the game executable set in Settings. Mode 0 is free play, 1 and 2 a match as
+        /// player 1 or 2, 3 replay playback and 4 spectating. Returns false when it refuses.
+        /// </summary>
+        private bool StartGame(uint mode)
+        {
+            System.Collections.Generic.Queue<ushort>[] replay = null;
+
+            if (GameThread != null && GameThread.IsAlive)
+            {
+                WriteMessage("A game is running already.\n", ErrorMessageColor);
+                return false;
+            }
+            if (string.IsNullOrEmpty(Settings.Game) || !File.Exists(Settings.Game))
+            {
+                WriteMessage("Set the game executable in Options > Settings first. (" + Settings.Game + ")\n", ErrorMessageColor);
+                return false;
+            }
+            if (mode == 3u)
+            {
+                if (string.IsNullOrEmpty(ReplayFilePath))
+                {
+                    if (openFileDialog1.ShowDialog(this) != DialogResult.OK)
+                    {
+                        return false;
+                    }
+                    ReplayFilePath = openFileDialog1.FileName;
+                }
+                replay = ReadReplay(ReplayFilePath);
+            }
+
+            ProcessStartInfo info = new ProcessStartInfo(Settings.Game);
+            info.WorkingDirectory = Path.GetDirectoryName(Path.GetFullPath(Settings.Game));
+            info.UseShellExecute = false;
+            info.CreateNoWindow = true;
+            info.RedirectStandardInput = true;
+            info.RedirectStandardOutput = true;
+            info.RedirectStandardError = true;
+            try
+            {
+                GameProcess = Process.Start(info);
+            }
+            catch (Exception ex)
+            {
+                WriteMessage("Can't start the game: " + ex.Message + "\n", ErrorMessageColor);
+                return false;
+            }
+
+            Process game = GameProcess;
+            GameThread = new Thread(() => RunGame(game, mode, replay));
+            GameThread.IsBackground = true;
+            GameThread.Start();
+            WriteMessage("The game started.\n", SystemMessageColor);
+            return true;
+        }
+
+        /// <summary>
+        /// GameThread: answers each pad value that the game writes with the value it uses, as the
+        /// mode says, until the game ends or the mode runs out of inputs.
+        /// </summary>
+        private unsafe void RunGame(Process game, uint mode, System.Collections.Generic.Queue<ushort>[] replay)
+        {
+            _REPLAY_INFO ri = new _REPLAY_INFO();
+            BinaryWriter bw = null;
+            string replayPath = null;
+            bool match = mode == 1u || mode == 2u;
+            int player = 0;
+            uint watched = 0;
+
+            try
+            {
+                if (match && toolStripMenuItemRecordReplay.Checked)
+                {
+                    bw = OpenReplay(&ri, out replayPath);
+                }
+                string line;
+                while ((line = game.StandardOutput.ReadLine()) != null)
+                {
+                    ushort value = ushort.Parse(line);
+                    bool more = true;
+                    switch (mode)
+                    {
+                        case 1u:
+                        case 2u:
+                            if (player == mode - 1u)
+                            {
+                                value = LocalInput(value);
+                            }
+                            else
+                            {
+                                more = RemoteInput(out value);
+                            }
+                            if (more)
+                            {
+                                RecordInput(value, bw, &ri, AllowWatch);
+                            }
+                            break;
+                        case 3u:
+                            more = replay[player].Count > 0;
+                            value = more ? replay[player].Dequeue() : (ushort)0;
+                            break;
+                        case 4u:
+                            more = WatchInput(watched++, out value);
+                            break;
+                    }
+                    if (!more)
+                    {
+                        break;
+                    }
+                    game.StandardInput.WriteLine(value);
+                    player ^= 1;
+                }
+                game.StandardInput.Close();
+            }
+            catch (IOException)
+            {
+            }
+
+            try
+            {
+                string result = game.StandardError.ReadToEnd().Trim();
+                game.WaitForExit();
+                WriteMessage("The game ended. " + result + "\n", SystemMessageColor);
+                if (match)
+                {
+                    Send(new byte[] { 14 }, NetVS.IP_EP);
+                    if (bw != null)
+                    {
+                        CloseReplay(bw, &ri);
+                        WriteMessage("Replay saved: " + replayPath + "\n", SystemMessageColor);
+                    }
+                    NetVS = null;
+                    ChangeState((byte)(toolStripMenuItemAfterRest.Checked ? 1 : 0));
+                }
+                if (mode == 4u)
+                {
+                    WaitingWatch = 0u;
+                    BeginInvoke(new Action(() => QuitWatch(true)));
+                }
+            }
+            catch (Exception ex)
+            {
+                Module1.WriteErrorLog(ex.ToString(), "Game");
+            }
+        }
+
+        /// <summary>Ends the running game; its GameThread ends with it.</summary>
+        private void QuitGame()
+        {
+            Process game = GameProcess;
+            if (GameThread == null || !GameThread.IsAlive || game == null)
+            {
+                return;
+            }
+            try
+            {
+                game.Kill();
+                game.WaitForExit(1000);
+            }
+            catch (InvalidOperationException)
+            {
+            }
+            // A GameThread waiting for the opponent's input wakes and sees the game has ended.
+            MainForm.VersusInfo vs = NetVS;
+            if (vs != null)
+            {
+                Monitor.Enter(vs.REMOTE);
+                try
+                {
+                    Monitor.PulseAll(vs.REMOTE);
+                }
+                finally
+                {
+                    Monitor.Exit(vs.REMOTE);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Opens a new .mtr file in the replays folder, writes the header and starts ri as
+        /// RecordInput needs it.
+        /// </summary>
+        private unsafe BinaryWriter OpenReplay(_REPLAY_INFO* ri, out string path)
+        {
+            string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "replays");
+            Directory.CreateDirectory(folder);
+            path = Path.Combine(folder, DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".mtr");
+
+            ri->P1ID = P1ID;
+            ri->P[0] = 65535;
+            ri->P[1] = 65535;
+            ri->RLE[0] = 0;
+            ri->RLE[1] = 0;
+            ri->CURRENT = 0;
+            BinaryWriter bw = new BinaryWriter(File.Create(path));
+            bw.Write(ri->P1ID);
+            return bw;
+        }
+
+        /// <summary>Writes each player's last pending run and closes the file.</summary>
+        private unsafe void CloseReplay(BinaryWriter bw, _REPLAY_INFO* ri)
+        {
+            for (int i = 0; i < 2; i++)
+            {
+                if (ri->P[i] != 65535)
+                {
+                    bw.Write((ushort)(ri->P[i] | i << 11));
+                    bw.Write(ri->RLE[i]);
+                }
+            }
+            bw.Close();
+        }
+
+        /// <summary>
+        /// Each player's inputs in their order, from both layouts that RecordInput writes: raw
+        /// values alternating between the players when P1ID is 51, else runs of value and count.
+        /// </summary>
+        private static System.Collections.Generic.Queue<ushort>[] ReadReplay(string path)
+        {
+            System.Collections.Generic.Queue<ushort>[] inputs = { new System.Collections.Generic.Queue<ushort>(), new System.Collections.Generic.Queue<ushort>() };
+
+            using (BinaryReader br = new BinaryReader(File.OpenRead(path)))
+            {
+                Stream stream = br.BaseStream;
+                if (br.ReadUInt16() == 51)
+                {
+                    for (int player = 0; stream.Length - stream.Position >= 2; player ^= 1)
+                    {
+                        inputs[player].Enqueue(br.ReadUInt16());
+                    }
+                    return inputs;
+                }
+                while (stream.Length - stream.Position >= 3)
+                {
+                    ushort value = br.ReadUInt16();
+                    for (int count = br.ReadByte(); count >= 0; count--)
+                    {
+                        inputs[value >> 11 & 1].Enqueue((ushort)(value & 0x7FF));
+                    }
+                }
+            }
+            return inputs;
+        }
+
+        /// <summary>
+        /// Challenges the member of this row, or a random free member when index is below 1.
+        /// </summary>
+        private void Challenge(int index)
+        {
+            if (UDP == null || MemberList[0].STATE != 0u || (GameThread != null && GameThread.IsAlive) || (VersusThread != null && VersusThread.IsAlive))
+            {
+                WriteMessage("You can challenge only while you are free in a lobby.\n", ErrorMessageColor);
+                return;
+            }
+            if (index < 1)
+            {
+                System.Collections.Generic.List<int> free = new System.Collections.Generic.List<int>();
+                for (int i = 1; i < MemberList.Count; i++)
+                {
+                    if (MemberList[i].STATE == 0u)
+                    {
+                        free.Add(i);
+                    }
+                }
+                if (free.Count == 0)
+                {
+                    WriteMessage("No member is free to challenge.\n", ErrorMessageColor);
+                    return;
+                }
+                index = free[new Random().Next(free.Count)];
+            }
+            else if (MemberList[index].STATE != 0u)
+            {
+                WriteMessage(listBoxMember.Items[index] + " is not free.\n", ErrorMessageColor);
+                return;
+            }
+
+            string opponent = listBoxMember.Items[index].ToString();
+            NetVS = NewVersus(MemberList[index].IP_EP);
+            P1ID = MemberList[0].ID;
+            P2ID = MemberList[index].ID;
+            WriteMessage("Challenging " + opponent + "...\n", SystemMessageColor);
+            VersusThread = new Thread(() => Versus(NetVS, opponent));
+            VersusThread.IsBackground = true;
+            VersusThread.Start();
+        }
+
+        private static MainForm.VersusInfo NewVersus(IPEndPoint ep)
+        {
+            MainForm.VersusInfo vs = new MainForm.VersusInfo();
+            vs.IP_EP = ep;
+            vs.PING = new uint[4];
+            vs.PONG = new uint[4];
+            // LOCAL and REMOTE hold more than the largest DELAY; SEND the largest input message.
+            vs.LOCAL = new ushort[64];
+            vs.REMOTE = new ushort[64];
+            vs.SEND = new byte[(20 + 1) * 2 + 5];
+            vs.SEND[0] = 13;
+            return vs;
+        }
+
+        /// <summary>
+        /// VersusThread, the challenger's handshake: waits for the answer, settles the delay
+        /// (measured for Auto), tells it to the opponent and starts the match.
+        /// </summary>
+        private void Versus(MainForm.VersusInfo vs, string opponent)
+        {
+            uint delay = DelaySetting;
+
+            Monitor.Enter(vs);
+            try
+            {
+                Send(Packet(8, w => w.Write(MemberList[0].ID)), vs.IP_EP);
+                Monitor.Wait(vs, 5000);
+                if (vs.WAITING <= 0)
+                {
+                    WriteMessage(opponent + (vs.WAITING == 0 ? " didn't answer the challenge.\n" : " refused the challenge.\n"), ErrorMessageColor);
+                    NetVS = null;
+                    return;
+                }
+                WriteMessage(opponent + " accepted the challenge.\n", SystemMessageColor);
+
+                if (delay == 0u)
+                {
+                    uint total = 0;
+                    for (vs.SEQUENCE = 0; vs.SEQUENCE < vs.PING.Length; vs.SEQUENCE++)
+                    {
+                        vs.PING[vs.SEQUENCE] = Module1.timeGetTime();
+                        vs.PONG[vs.SEQUENCE] = vs.PING[vs.SEQUENCE] + 1000u;
+                        Send(new byte[] { 10, (byte)vs.SEQUENCE }, vs.IP_EP);
+                        Monitor.Wait(vs, 1000);
+                        total += vs.PONG[vs.SEQUENCE] - vs.PING[vs.SEQUENCE];
+                    }
+                    // The smallest delay whose time at 60 frames a second covers half the round trip.
+                    for (delay = 2u; delay < 20u && delay * 1000u / 60u < total / (uint)vs.PING.Length / 2u; delay++)
+                    {
+                    }
+                }
+            }
+            finally
+            {
+                Monitor.Exit(vs);
+            }
+            Send(new byte[] { 12, (byte)delay }, vs.IP_EP);
+            StartMatch(vs, delay, 1u);
+        }
+
+        /// <summary>The challenged member accepts when it is free and no game runs.</summary>
+        private void ReceiveChallenge(ushort id, IPEndPoint remote)
+        {
+            int i = FindMember(id);
+            bool accept = i > 0 && MemberList[0].STATE == 0u && (GameThread == null || !GameThread.IsAlive) && (VersusThread == null || !VersusThread.IsAlive);
+
+            Send(new byte[] { 9, (byte)(accept ? 1 : 0) }, remote);
+            if (i > 0)
+            {
+                WriteMessage(listBoxMember.Items[i] + (accept ? " challenged you.\n" : " challenged you; refused, you are not free.\n"), SystemMessageColor);
+            }
+            if (accept)
+            {
+                NetVS = NewVersus(remote);
+                P1ID = id;
+                P2ID = MemberList[0].ID;
+            }
+        }
+
+        private void ReceiveVersus(byte[] data, IPEndPoint remote)
+        {
+            MainForm.VersusInfo vs = NetVS;
+            if (vs == null || !remote.Equals(vs.IP_EP))
+            {
+                return;
+            }
+
+            switch (data[0])
+            {
+                case 9:
+                case 11:
+                    Monitor.Enter(vs);
+                    try
+                    {
+                        if (data[0] == 9)
+                        {
+                            vs.WAITING = data[1] == 1 ? 1 : -1;
+                        }
+                        else if (data[1] == vs.SEQUENCE && vs.SEQUENCE < vs.PONG.Length)
+                        {
+                            vs.PONG[data[1]] = Module1.timeGetTime();
+                        }
+                        Monitor.Pulse(vs);
+                    }
+                    finally
+                    {
+                        Monitor.Exit(vs);
+                    }
+                    break;
+                case 12:
+                    StartMatch(vs, data[1], 2u);
+                    break;
+                case 13:
+                case 14:
+                    Monitor.Enter(vs.REMOTE);
+                    try
+                    {
+                        if (data[0] == 14)
+                        {
+                            // The opponent's game has ended: no more inputs will come.
+                            vs.WAITING = -1;
+                        }
+                        else
+                        {
+                            // Each message holds frames L_FRAME to L_FRAME + DELAY; only the next
+                            // frames not yet held are kept.
+                            uint frame = BitConverter.ToUInt32(data, 1);
+                            for (int i = 5; i + 1 < data.Length; i += 2, frame++)
+                            {
+                                if (frame == vs.R_FRAME)
+                                {
+                                    vs.REMOTE[(int)(frame % (uint)vs.REMOTE.Length)] = BitConverter.ToUInt16(data, i);
+                                    vs.R_FRAME++;
+                                }
+                            }
+                        }
+                        Monitor.PulseAll(vs.REMOTE);
+                    }
+                    finally
+                    {
+                        Monitor.Exit(vs.REMOTE);
+                    }
+                    break;
+            }
+        }
+
+        private void StartMatch(MainForm.VersusInfo vs, uint delay, uint mode)
+        {
+            vs.DELAY = delay;
+            WriteMessage("The match starts with a delay of " + delay + " frames.\n", SystemMessageColor);
+
+            Monitor.Enter(InputHistory);
+            try
+            {
+                InputFrame = 0u;
+            }
+            finally
+            {
+                Monitor.Exit(InputHistory);
+            }
+            Monitor.Enter(SpectatorList);
+            try
+            {
+                SpectatorList.ForEach(s => s.FRAME = 0u);
+            }
+            finally
+            {
+                Monitor.Exit(SpectatorList);
+            }
+
+            if (!StartGame(mode))
+            {
+                Send(new byte[] { 14 }, vs.IP_EP);
+                NetVS = null;
+                return;
+            }
+            ChangeState((byte)2);
+            SpectacleThread = new Thread(Spectacle);
+            SpectacleThread.IsBackground = true;
+            SpectacleThread.Start();
+        }
+
+        /// <summary>
+        /// The opponent's input for the next frame, waiting while it hasn't arrived. False when
+        /// the match has ended or the opponent was silent for 10 seconds.
+        /// </summary>
+        private bool RemoteInput(out ushort value)
+        {
+            MainForm.VersusInfo vs = NetVS;
+            value = 0;
+
+            Monitor.Enter(vs.REMOTE);
+            try
+            {
+                while (vs.R_FRAME <= (uint)vs.R_READ)
+                {
+                    if (vs.WAITING < 0 || GameProcess.HasExited)
+                    {
+                        return false;
+                    }
+                    if (!Monitor.Wait(vs.REMOTE, 10000))
+                    {
+                        WriteMessage("The opponent was silent for 10 seconds. The match ends.\n", ErrorMessageColor);
+                        return false;
+                    }
+                }
+                value = vs.REMOTE[vs.R_READ % vs.REMOTE.Length];
+                vs.R_READ++;
+                return true;
+            }
+            finally
+            {
+                Monitor.Exit(vs.REMOTE);
+            }
+        }
+
+        private void ReceiveWatchRequest(ushort id, IPEndPoint remote)
+        {
+            int i = FindMember(id);
+
+            if (!AllowWatch)
+            {
+                Send(new byte[] { 15 }, remote);
+                return;
+            }
+            Monitor.Enter(SpectatorList);
+            try
+            {
+                SpectatorInfo spectator = new SpectatorInfo();
+                spectator.ID = id;
+                spectator.IP_EP = remote;
+                SpectatorList.RemoveAll(s => s.ID == id);
+                SpectatorList.Add(spectator);
+            }
+            finally
+            {
+                Monitor.Exit(SpectatorList);
+            }
+            if (i > 0)
+            {
+                WriteMessage(listBoxMember.Items[i] + " is spectating.\n", SystemMessageColor);
+            }
+        }
+
+        /// <summary>
+        /// SpectacleThread: while the match runs, sends each spectator the InputHistory entries
+        /// from its FRAME on; after the end, until they hold all of them or a few seconds pass.
+        /// </summary>
+        private void Spectacle()
+        {
+            bool ended;
+            int after = 0;
+            bool pending;
+
+            do
+            {
+                ended = NetVS == null;
+                pending = false;
+                Monitor.Enter(SpectatorList);
+                try
+                {
+                    foreach (SpectatorInfo spectator in SpectatorList)
+                    {
+                        byte[] packet;
+                        Monitor.Enter(InputHistory);
+                        try
+                        {
+                            uint count = Math.Min(InputFrame - spectator.FRAME, 512u);
+                            pending |= count > 0u;
+                            packet = Packet(16, w =>
+                            {
+                                w.Write(P1ID);
+                                w.Write(P2ID);
+                                w.Write(ended);
+                                w.Write(spectator.FRAME);
+                                w.Write((ushort)count);
+                                for (uint f = spectator.FRAME; f < spectator.FRAME + count; f++)
+                                {
+                                    w.Write(InputHistory[(int)(f % (uint)InputHistory.Length)]);
+                                }
+                            });
+                        }
+                        finally
+                        {
+                            Monitor.Exit(InputHistory);
+                        }
+                        Send(packet, spectator.IP_EP);
+                    }
+                }
+                finally
+                {
+                    Monitor.Exit(SpectatorList);
+                }
+                Thread.Sleep(50);
+            }
+            while (!ended || (pending && ++after < 60));
+        }
+
+        /// <summary>The spectator keeps the entries it gets in WatchHistory and starts the game on the first.</summary>
+        private void ReceiveWatch(byte[] data, IPEndPoint remote)
+        {
+            if (!remote.Equals(WatchTarget))
+            {
+                return;
+            }
+            P1ID = BitConverter.ToUInt16(data, 1);
+            P2ID = BitConverter.ToUInt16(data, 3);
+            uint frame = BitConverter.ToUInt32(data, 6);
+            int count = BitConverter.ToUInt16(data, 10);
+
+            Monitor.Enter(WatchHistory);
+            try
+            {
+                for (int i = 0; i < count; i++, frame++)
+                {
+                    if (frame == WatchFrame)
+                    {
+                        WatchHistory[(int)(frame % (uint)WatchHistory.Length)] = BitConverter.ToUInt16(data, 12 + i * 2);
+                        WatchFrame++;
+                    }
+                }
+                WatchEnded = data[5] != 0;
+                Monitor.PulseAll(WatchHistory);
+            }
+            finally
+            {
+                Monitor.Exit(WatchHistory);
+            }
+
+            byte[] ack = new byte[7] { 17, 0, 0, 0, 0, 0, 0 };
+            Array.Copy(BitConverter.GetBytes(MemberList[0].ID), 0, ack, 1, 2);
+            Array.Copy(BitConverter.GetBytes(WatchFrame), 0, ack, 3, 4);
+            Send(ack, remote);
+
+            if (WaitingWatch == 0u && WatchFrame > 0u)
+            {
+                WaitingWatch = 1u;
+                BeginInvoke(new Action(() =>
+                {
+                    if (!StartGame(4u))
+                    {
+                        QuitWatch(true);
+                    }
+                }));
+            }
+        }
+
+        /// <summary>
+        /// The watched match's input at this index; while it hasn't arrived, WaitingWatch is 2 and
+        /// the thread waits on WatchHistory. False when the match or spectating has ended.
+        /// </summary>
+        private bool WatchInput(uint index, out ushort value)
+        {
+            value = 0;
+            Monitor.Enter(WatchHistory);
+            try
+            {
+                while (index >= WatchFrame)
+                {
+                    if (WatchEnded || WaitingWatch == 0u)
+                    {
+                        return false;
+                    }
+                    WaitingWatch = 2u;
+                    bool woken = Monitor.Wait(WatchHistory, 10000);
+                    if (WaitingWatch == 0u || !woken)
+                    {
+                        return false;
+                    }
+                    WaitingWatch = 1u;
+                }
+                value = WatchHistory[(int)(index % (uint)WatchHistory.Length)];
+                return true;
+            }
+            finally
+            {
+                Monitor.Exit(WatchHistory);
             }
         }
     }
