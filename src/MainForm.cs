@@ -1830,7 +1830,16 @@ namespace MTSP
             }
             if (send_packet)
             {
-                SendLobby(Packet(7, w => w.Write(MemberList[0].ID)));
+                // Sent at once, as a pending send would be dropped with the socket: the host tells
+                // every member, a member tells the host (ID 0).
+                byte[] leave = Packet(7, w => w.Write(MemberList[0].ID));
+                for (int i = 1; i < MemberList.Count; i++)
+                {
+                    if (ServerMode == MainForm.SERVER_MODE.SERVER || MemberList[i].ID == 0)
+                    {
+                        UDP.Send(leave, leave.Length, MemberList[i].IP_EP);
+                    }
+                }
             }
 
             AfterCloseUDP = true;
@@ -2574,16 +2583,17 @@ namespace MTSP
             int i = FindMember(id);
             bool accept = i > 0 && MemberList[0].STATE == 0u && (GameThread == null || !GameThread.IsAlive) && (VersusThread == null || !VersusThread.IsAlive);
 
-            Send(new byte[] { 9, (byte)(accept ? 1 : 0) }, remote);
-            if (i > 0)
-            {
-                WriteMessage(listBoxMember.Items[i] + (accept ? " challenged you.\n" : " challenged you; refused, you are not free.\n"), SystemMessageColor);
-            }
+            // NetVS is ready before the answer, so the challenger's first inputs are kept.
             if (accept)
             {
                 NetVS = NewVersus(remote);
                 P1ID = id;
                 P2ID = MemberList[0].ID;
+            }
+            Send(new byte[] { 9, (byte)(accept ? 1 : 0) }, remote);
+            if (i > 0)
+            {
+                WriteMessage(listBoxMember.Items[i] + (accept ? " challenged you.\n" : " challenged you; refused, you are not free.\n"), SystemMessageColor);
             }
         }
 
