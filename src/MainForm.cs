@@ -2791,7 +2791,8 @@ namespace MTSP
                             {
                                 w.Write(P1ID);
                                 w.Write(P2ID);
-                                w.Write(ended);
+                                // The end is told with the last entries, not before.
+                                w.Write(ended && spectator.FRAME + count == InputFrame);
                                 w.Write(spectator.FRAME);
                                 w.Write((ushort)count);
                                 for (uint f = spectator.FRAME; f < spectator.FRAME + count; f++)

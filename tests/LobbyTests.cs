@@ -10,16 +10,16 @@ namespace MTSP.Tests
 {
     public class LobbyTests
     {
-        private static readonly IPEndPoint Host = new IPEndPoint(IPAddress.Loopback, 17531);
+        internal static readonly IPEndPoint Host = new IPEndPoint(IPAddress.Loopback, 17531);
 
-        private static void BeginHost(bool hideNames = false)
+        internal static void BeginHost(bool hideNames = false)
         {
             App.Setting("Port", Host.Port);
             App.Begin("SERVER", hideNames);
         }
 
         /// <summary>A member played by the peer joins the host; returns the ID the host gave it.</summary>
-        private static ushort Join(Peer peer, string name, string comment = "")
+        internal static ushort Join(Peer peer, string name, string comment = "")
         {
             peer.Send(Host, 2, w => { w.Write(name); w.Write(comment); });
             return peer.Receive(3).ReadUInt16();
