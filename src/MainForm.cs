@@ -1849,6 +1849,15 @@ namespace MTSP
             ServerName = null;
             Text = "MTSP";
 
+            Monitor.Enter(SpectatorList);
+            try
+            {
+                SpectatorList.Clear();
+            }
+            finally
+            {
+                Monitor.Exit(SpectatorList);
+            }
             Monitor.Enter(MemberList);
             try
             {
@@ -2346,6 +2355,10 @@ namespace MTSP
             }
             catch (IOException)
             {
+            }
+            catch (Exception ex)
+            {
+                Module1.WriteErrorLog(ex.ToString(), "Game");
             }
 
             try
@@ -2860,6 +2873,7 @@ namespace MTSP
                 {
                     if (!StartGame(4u))
                     {
+                        WaitingWatch = 0u;
                         QuitWatch(true);
                     }
                 }));

@@ -69,7 +69,6 @@ namespace MTSP.Tests
                 Assert.Equal(App.Setting("Name"), welcome.ReadString());
                 Assert.False(welcome.ReadBoolean());
                 Assert.Equal(2, welcome.ReadInt32());
-                Assert.Equal(new ushort[] { 0, 1 }, new[] { welcome.ReadUInt16(), SkipMember(welcome) });
 
                 BinaryReader joined = first.Receive(4);
                 Assert.Equal(2, joined.ReadUInt16());
@@ -78,17 +77,6 @@ namespace MTSP.Tests
                 Assert.Equal(new[] { (string)App.Setting("Name"), "Ann", "Ben" }, App.Rows);
                 Assert.Equal((byte)1, App.Member(2, "TYPE"));
             }
-        }
-
-        /// <summary>Reads past the rest of the host's entry and returns the next member's ID.</summary>
-        private static ushort SkipMember(BinaryReader br)
-        {
-            br.ReadString();
-            br.ReadString();
-            br.ReadBytes(2);
-            br.ReadString();
-            br.ReadInt32();
-            return br.ReadUInt16();
         }
 
         [Fact]

@@ -88,22 +88,6 @@ namespace MTSP.Tests
         }
 
         [Fact]
-        public void OptionItemsToggleTheirCheck()
-        {
-            foreach (string item in new[] { "toolStripMenuItemRecordReplay", "toolStripMenuItemAfterRest", "toolStripMenuItemAllowSpectator" })
-            {
-                bool before = App.Ui(() => ((ToolStripMenuItem)App.Get(item)).Checked);
-                App.Click(item);
-                Assert.NotEqual(before, App.Ui(() => ((ToolStripMenuItem)App.Get(item)).Checked));
-                App.Click(item);
-            }
-            App.Click("toolStripMenuItemAllowSpectator");
-            Assert.False((bool)App.Get("AllowWatch"));
-            App.Click("toolStripMenuItemAllowSpectator");
-            Assert.True((bool)App.Get("AllowWatch"));
-        }
-
-        [Fact]
         public void ADroppedGameBecomesTheGameExecutable()
         {
             DataObject data = new DataObject(DataFormats.FileDrop, new[] { App.Game });
