@@ -25,6 +25,16 @@ namespace MTSP.Tests
             return peer.Receive(3).ReadUInt16();
         }
 
+        /// <summary>Joins the lobby that the peer hosts; returns where the member listens.</summary>
+        private static IPEndPoint BeginMember(Peer host)
+        {
+            App.Setting("Address", "127.0.0.1");
+            App.Setting("Port", host.EP.Port);
+            App.Begin("CLIENT");
+            Assert.Equal(App.Setting("Name"), host.Receive(2).ReadString());
+            return App.Ui(() => new IPEndPoint(IPAddress.Loopback, ((IPEndPoint)((System.Net.Sockets.UdpClient)App.Get("UDP")).Client.LocalEndPoint).Port));
+        }
+
         [Fact]
         public void StartupDialogRefusesABadPortOrNoAddressAndCancelStaysOffline()
         {
@@ -112,12 +122,7 @@ namespace MTSP.Tests
             using (Peer host = new Peer())
             using (Peer other = new Peer())
             {
-                App.Setting("Address", "127.0.0.1");
-                App.Setting("Port", host.EP.Port);
-                App.Begin("CLIENT");
-                Assert.Equal(App.Setting("Name"), host.Receive(2).ReadString());
-
-                host.Send(App.Ui(() => new IPEndPoint(IPAddress.Loopback, ((IPEndPoint)((System.Net.Sockets.UdpClient)App.Get("UDP")).Client.LocalEndPoint).Port)), 3, w =>
+                host.Send(BeginMember(host), 3, w =>
                 {
                     w.Write((ushort)7);
                     w.Write("Lobby");
@@ -154,9 +159,7 @@ namespace MTSP.Tests
         {
             using (Peer silent = new Peer())
             {
-                App.Setting("Address", "127.0.0.1");
-                App.Setting("Port", silent.EP.Port);
-                App.Begin("CLIENT");
+                BeginMember(silent);
                 App.WaitLog("The host didn't answer", 8);
                 Assert.Null(App.Get("UDP"));
             }
@@ -267,12 +270,7 @@ namespace MTSP.Tests
         {
             using (Peer host = new Peer())
             {
-                App.Setting("Address", "127.0.0.1");
-                App.Setting("Port", host.EP.Port);
-                App.Begin("CLIENT");
-                host.Receive(2);
-                IPEndPoint member = App.Ui(() => new IPEndPoint(IPAddress.Loopback, ((IPEndPoint)((System.Net.Sockets.UdpClient)App.Get("UDP")).Client.LocalEndPoint).Port));
-                host.Send(member, 7, w => w.Write((ushort)0));
+                host.Send(BeginMember(host), 7, w => w.Write((ushort)0));
                 Form startup = App.Dialog();
                 Assert.Contains("The host left the lobby.", App.Log);
                 App.Ui(() => { startup.Close(); return 0; });
