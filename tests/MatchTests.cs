@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text.RegularExpressions;
-using System.Threading.Tasks;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -64,9 +64,10 @@ namespace MTSP.Tests
                 ushort watcher = LobbyTests.Join(spectator, "Spec");
                 spectator.Send(Host, 27, w => w.Write(watcher));
                 App.WaitLog("Spec is spectating.");
-                Task<List<ushort>> watched = Task.Run(() =>
+                // On a thread of its own: a blocked pool thread would slow the program's sockets.
+                List<ushort> inputs = new List<ushort>();
+                Thread watching = new Thread(() =>
                 {
-                    List<ushort> inputs = new List<ushort>();
                     for (bool ended = false; !ended;)
                     {
                         BinaryReader br = spectator.Receive(16);
@@ -83,8 +84,8 @@ namespace MTSP.Tests
                         }
                         spectator.Send(Host, 17, w => { w.Write(watcher); w.Write((uint)inputs.Count); });
                     }
-                    return inputs;
                 });
+                watching.Start();
 
                 Select(1);
                 App.Click("toolStripMenuItemVS");
@@ -100,7 +101,8 @@ namespace MTSP.Tests
                 uint checksum = GameTests.Checksum(PlayPlayer2(opponent, 2, 600));
                 App.WaitLog("frames 600 checksum " + checksum + "\n", 15);
                 opponent.Receive(14);
-                Assert.Equal(checksum, GameTests.Checksum(watched.Result));
+                watching.Join();
+                Assert.Equal(checksum, GameTests.Checksum(inputs));
                 App.WaitFor(() => (uint)App.Member(0, "STATE") == 1u);
                 App.Click("toolStripMenuItemAfterRest");
                 App.Type("/rest");
