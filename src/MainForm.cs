@@ -2861,10 +2861,7 @@ namespace MTSP
                 Monitor.Exit(WatchHistory);
             }
 
-            byte[] ack = new byte[7] { 17, 0, 0, 0, 0, 0, 0 };
-            Array.Copy(BitConverter.GetBytes(MemberList[0].ID), 0, ack, 1, 2);
-            Array.Copy(BitConverter.GetBytes(WatchFrame), 0, ack, 3, 4);
-            Send(ack, remote);
+            Send(Packet(17, w => { w.Write(MemberList[0].ID); w.Write(WatchFrame); }), remote);
 
             if (WaitingWatch == 0u && WatchFrame > 0u)
             {
