@@ -34,10 +34,14 @@ namespace MTSP.Tests
                     continue;
                 }
                 uint frame = BitConverter.ToUInt32(data, 1);
-                if (frame * 2 == used.Count)
+                // Each message repeats the next frames, so one that went missing is covered by the next.
+                for (int i = 5; i + 1 < data.Length; i += 2)
                 {
-                    used.Add(BitConverter.ToUInt16(data, 5));
-                    used.Add((ushort)(frame % 0x800));
+                    if (frame + (i - 5) / 2 == used.Count / 2)
+                    {
+                        used.Add(BitConverter.ToUInt16(data, i));
+                        used.Add((ushort)(used.Count / 2 % 0x800));
+                    }
                 }
                 opponent.Send(Host, 13, w =>
                 {
