@@ -1186,17 +1186,27 @@ namespace MTSP
                         e.DrawBackground();
                         break;
                     case 1u:
-                        e.Graphics.FillRectangle(new System.Drawing.SolidBrush(StateRectColor[0]), e.Bounds);
+                        using (System.Drawing.Brush fill = new System.Drawing.SolidBrush(StateRectColor[0]))
+                        {
+                            e.Graphics.FillRectangle(fill, e.Bounds);
+                        }
                         break;
                     case 2u:
-                        e.Graphics.FillRectangle(new System.Drawing.SolidBrush(StateRectColor[1]), e.Bounds);
+                        using (System.Drawing.Brush fill = new System.Drawing.SolidBrush(StateRectColor[1]))
+                        {
+                            e.Graphics.FillRectangle(fill, e.Bounds);
+                        }
                         break;
                     case 3u:
                     case 4u:
-                        e.Graphics.FillRectangle(new System.Drawing.SolidBrush(StateRectColor[2]), e.Bounds);
+                        using (System.Drawing.Brush fill = new System.Drawing.SolidBrush(StateRectColor[2]))
+                        {
+                            e.Graphics.FillRectangle(fill, e.Bounds);
+                        }
                         break;
                 }
                 e.Graphics.DrawString(listBoxMember.Items[e.Index].ToString(), e.Font, brush, (RectangleF)e.Bounds);
+                brush.Dispose();
                 e.DrawFocusRectangle();
             }
             catch (ArgumentOutOfRangeException)
