@@ -709,13 +709,13 @@ namespace MTSP
         private static uint WatchFrame;
         private static ushort[] WatchHistory;
 
-        private ushort LocalInput(ushort eax)
+        private ushort LocalInput(ushort input)
         {
             // When both bit 0 and bit 1 are set, only bit 1 is cleared, so 0x0007 becomes 0x0005
             // before it is buffered.
-            if ((eax & 3) == 3)
+            if ((input & 3) == 3)
             {
-                eax &= 0xFFFD;
+                input &= 0xFFFD;
             }
 
             // Every read and write of the LOCAL ring and its counters happens under the lock on
@@ -724,16 +724,16 @@ namespace MTSP
 
             try
             {
-                bool flag;
+                bool send;
                 // The new input is stored DELAY slots ahead of the read position and the slot at
                 // L_READ is returned, so input takes effect DELAY frames after it is pressed. With
                 // L_READ 10, DELAY 4 and a ring of 64, the write lands in slot 14 and slot 10 is
                 // returned. LOCAL.Length must be greater than DELAY, or the write lands on the
                 // slot about to be read.
-                NetVS.LOCAL[(int)((uint)(NetVS.L_READ + (int)NetVS.DELAY) % (uint)NetVS.LOCAL.Length)] = eax;
-                eax = NetVS.LOCAL[NetVS.L_READ];
+                NetVS.LOCAL[(int)((uint)(NetVS.L_READ + (int)NetVS.DELAY) % (uint)NetVS.LOCAL.Length)] = input;
+                input = NetVS.LOCAL[NetVS.L_READ];
 
-                flag = true;
+                send = true;
                 // INTERVAL 0 sends every frame. INTERVAL 1 skips one frame in every INTERVAL2;
                 // with INTERVAL2 4, frames 3, 7 and 11 go unsent, and INTERVAL2 must then be
                 // nonzero. A larger INTERVAL sends only on frames that are multiples of it.
@@ -743,19 +743,19 @@ namespace MTSP
                     {
                         if (NetVS.L_FRAME % NetVS.INTERVAL2 == NetVS.INTERVAL2 - 1)
                         {
-                            flag = false;
+                            send = false;
                         }
                     }
                     else
                     {
                         if (NetVS.L_FRAME % NetVS.INTERVAL != 0)
                         {
-                            flag = false;
+                            send = false;
                         }
                     }
                 }
 
-                if (flag)
+                if (send)
                 {
                     // Packet layout: byte 0 is left as already set in SEND, bytes 1 to 4 hold
                     // L_FRAME in BitConverter byte order, then DELAY + 1 two-byte inputs starting
@@ -784,7 +784,7 @@ namespace MTSP
                 Monitor.Exit(NetVS.LOCAL);
             }
 
-            return eax;
+            return input;
         }
 
         private static uint InputFrame;
@@ -793,13 +793,13 @@ namespace MTSP
         /// When P1ID is 51, each call writes one raw ushort. Otherwise calls alternate between two
         /// players through CURRENT and are run-length encoded per player.
         /// </summary>
-        private unsafe void RecordInput(ushort eax, BinaryWriter bw, _REPLAY_INFO* ri, [MarshalAs(UnmanagedType.U1)] bool send_packet)
+        private unsafe void RecordInput(ushort input, BinaryWriter bw, _REPLAY_INFO* ri, [MarshalAs(UnmanagedType.U1)] bool send_packet)
         {
             if (bw != null)
             {
                 if (ri->P1ID == 51)
                 {
-                    bw.Write(eax);
+                    bw.Write(input);
                 }
                 else
                 {
@@ -807,13 +807,13 @@ namespace MTSP
                     // the first call.
                     if (ri->P[(int)ri->CURRENT] == 65535)
                     {
-                        ri->P[(int)ri->CURRENT] = eax;
+                        ri->P[(int)ri->CURRENT] = input;
                     }
                     else
                     {
                         // The RLE byte counts repeats after the first frame, so a one-frame run is
                         // written with count 0.
-                        if (eax == ri->P[(int)ri->CURRENT])
+                        if (input == ri->P[(int)ri->CURRENT])
                         {
                             // At 255 repeats the run is written as 256 frames, and the counter
                             // restarts at 0 for the current frame, which begins a new run of the
@@ -837,7 +837,7 @@ namespace MTSP
                         {
                             bw.Write((ushort)(ri->P[(int)ri->CURRENT] | ri->CURRENT << 11));
                             bw.Write(ri->RLE[(int)ri->CURRENT]);
-                            ri->P[(int)ri->CURRENT] = eax;
+                            ri->P[(int)ri->CURRENT] = input;
                             ri->RLE[(int)ri->CURRENT] = 0;
                         }
                     }
@@ -854,7 +854,7 @@ namespace MTSP
                 {
                     // InputHistory is a ring indexed by frame number, and readers must take the
                     // same lock.
-                    InputHistory[(int)(InputFrame % (uint)InputHistory.Length)] = eax;
+                    InputHistory[(int)(InputFrame % (uint)InputHistory.Length)] = input;
                     InputFrame += 1u;
                 }
                 finally
@@ -1445,14 +1445,14 @@ namespace MTSP
                 return;
             }
 
-            int num = (int)MemberList[listBoxMember.SelectedIndex].STATE;
+            int state = (int)MemberList[listBoxMember.SelectedIndex].STATE;
             toolStripMenuItemVS.Enabled = false;
             toolStripMenuItemWatch.Enabled = true;
             toolStripMenuItemPing.Enabled = true;
 
             // Challenge is enabled only when both sides are in state 0, but in comment-only view
             // it is always enabled.
-            if ((num == 0 && MemberList[0].STATE == 0u) || ListView == MainForm.LIST_VIEW.LIST_COMMENT_ONLY)
+            if ((state == 0 && MemberList[0].STATE == 0u) || ListView == MainForm.LIST_VIEW.LIST_COMMENT_ONLY)
             {
                 toolStripMenuItemVS.Enabled = true;
             }
@@ -1461,7 +1461,7 @@ namespace MTSP
             // states 3 and 4, where it acts as stop.
             if (listBoxMember.SelectedIndex == 0)
             {
-                switch (num)
+                switch (state)
                 {
                     case 3:
                     case 4:
@@ -1478,16 +1478,16 @@ namespace MTSP
         {
             FileVersionInfo fileVersionInfo;
             string extension;
-            string[] array = null;
+            string[] files = null;
             extension = null;
             fileVersionInfo = null;
 
             e.Effect = DragDropEffects.None;
             if (e.Data.GetDataPresent(DataFormats.FileDrop))
             {
-                array = (string[])e.Data.GetData(DataFormats.FileDrop, false);
+                files = (string[])e.Data.GetData(DataFormats.FileDrop, false);
                 // Only the first dropped file is checked.
-                extension = Path.GetExtension(array[0]).ToLower();
+                extension = Path.GetExtension(files[0]).ToLower();
 
                 if (extension == ".mtr")
                 {
@@ -1497,7 +1497,7 @@ namespace MTSP
                 // listed strings.
                 if (extension == ".exe")
                 {
-                    fileVersionInfo = FileVersionInfo.GetVersionInfo(array[0]);
+                    fileVersionInfo = FileVersionInfo.GetVersionInfo(files[0]);
                     if (fileVersionInfo.FileDescription == "２Ｄ格闘ツクール2nd." || fileVersionInfo.FileDescription == "２Ｄ格闘ツクール９５")
                     {
                         e.Effect = DragDropEffects.All;

@@ -43,7 +43,7 @@ namespace MTSP.Tests
         }
 
         private unsafe delegate BinaryWriter Open(_REPLAY_INFO* ri, out string path);
-        private unsafe delegate void Input(ushort eax, BinaryWriter bw, _REPLAY_INFO* ri, bool send_packet);
+        private unsafe delegate void Input(ushort input, BinaryWriter bw, _REPLAY_INFO* ri, bool send_packet);
         private unsafe delegate void Close(BinaryWriter bw, _REPLAY_INFO* ri);
 
         private static T Method<T>(string name)
