@@ -896,8 +896,7 @@ namespace MTSP
         /// </summary>
         private static void SendPackets(IAsyncResult asyncResult)
         {
-            UdpClient udp = null;
-            udp = ((UdpClient)asyncResult.AsyncState);
+            UdpClient udp = (UdpClient)asyncResult.AsyncState;
             try
             {
                 udp.EndSend(asyncResult);
@@ -909,23 +908,10 @@ namespace MTSP
 
         protected void QuitWatch([MarshalAs(UnmanagedType.U1)] bool send_packet)
         {
-            byte[] packet;
-
-            packet = null;
-
             // WaitingWatch 2 means the game thread is blocked waiting on WatchHistory.
             if (WaitingWatch > 0u && GameThread != null && GameThread.IsAlive)
             {
-                bool deadlocked;
-
-                if (WaitingWatch == 2u)
-                {
-                    deadlocked = true;
-                }
-                else
-                {
-                    deadlocked = false;
-                }
+                bool deadlocked = WaitingWatch == 2u;
 
                 // It is cleared before the pulse, so the woken thread sees that spectating has
                 // ended instead of waiting again.
@@ -952,16 +938,11 @@ namespace MTSP
                 {
                     // Message 30 with the local ID tells the watched host to stop sending to this
                     // client.
-                    packet = new byte[3] { 30, 0, 0 };
+                    byte[] packet = new byte[3] { 30, 0, 0 };
                     Array.Copy(BitConverter.GetBytes(MemberList[0].ID), 0, packet, 1, 2);
                     UDP.BeginSend(packet, packet.Length, WatchTarget, new AsyncCallback(SendPackets), UDP);
                 }
 
-                IDisposable disposable = WatchTarget as IDisposable;
-                if (disposable != null)
-                {
-                    disposable.Dispose();
-                }
                 WatchTarget = null;
             }
 
@@ -982,8 +963,6 @@ namespace MTSP
 
         protected void Restart()
         {
-            StartupForm SF = null;
-
             // Does nothing while AfterCloseUDP is set.
             if (!AfterCloseUDP)
             {
@@ -994,7 +973,7 @@ namespace MTSP
                 listBoxMember.Items.Clear();
                 Text = "MTSP";
 
-                SF = new StartupForm();
+                StartupForm SF = new StartupForm();
                 // This blocks until the startup form closes, then the list view is reset to names
                 // only before Begin runs.
                 SF.ShowDialog(this);
@@ -1010,20 +989,9 @@ namespace MTSP
         /// </summary>
         protected void WriteMessage(string msg, System.Drawing.Color color)
         {
-            object[] args;
-            MainForm.WriteMessageDelegate d;
-            Exception ex;
-            d = null;
-            ex = null;
             if (richTextBoxLog.InvokeRequired)
             {
-                d = new MainForm.WriteMessageDelegate(WriteMessage);
-                args = new object[2]
-                {
-                    msg,
-                    (object)color
-                };
-                richTextBoxLog.Invoke(d, args);
+                richTextBoxLog.Invoke(new MainForm.WriteMessageDelegate(WriteMessage), msg, color);
             }
             else
             {
@@ -1048,9 +1016,8 @@ namespace MTSP
                     catch (ObjectDisposedException)
                     {
                     }
-                    catch (Exception ex1)
+                    catch (Exception ex)
                     {
-                        ex = ex1;
                         Module1.WriteErrorLog(ex.ToString(), "RichTextBox");
                     }
                 }
@@ -1166,7 +1133,6 @@ namespace MTSP
 
         private void listBoxMember_DrawItem(object sender, DrawItemEventArgs e)
         {
-            uint state;
             System.Drawing.Brush brush;
 
             // Index is -1 when the list box is empty.
@@ -1180,7 +1146,7 @@ namespace MTSP
                 brush = new System.Drawing.SolidBrush(NameColor[(int)MemberList[e.Index].TYPE]);
                 // State 1 uses StateRectColor[0], state 2 uses [1], and states 3 and 4 both use
                 // [2]. Any other state draws the normal background.
-                switch (state = MemberList[e.Index].STATE)
+                switch (MemberList[e.Index].STATE)
                 {
                     default:
                         e.DrawBackground();
@@ -1375,16 +1341,13 @@ namespace MTSP
 
         private void toolStripMenuItemWatch_Click(object sender, EventArgs e)
         {
-            int state;
-            byte[] packet;
-
             if (listBoxMember.SelectedIndex == -1)
             {
                 return;
             }
 
-            state = (int)MemberList[0].STATE;
-            packet = new byte[3];
+            int state = (int)MemberList[0].STATE;
+            byte[] packet = new byte[3];
             // Spectating can start only from state 0 or 1, which map to 3 or 4. In any other
             // state, this item stops spectating.
             if (state == 0 || state == 1)
@@ -1418,21 +1381,15 @@ namespace MTSP
 
         private void toolStripMenuItemPing_Click(object sender, EventArgs e)
         {
-            byte[] array;
-            byte[] array2;
-
             if (listBoxMember.SelectedIndex == -1)
             {
                 return;
             }
 
-            int num = listBoxMember.SelectedIndex;
-            array = new byte[1];
-            array2 = array;
             // The send time is kept in milliseconds from timeGetTime. Only one ping is timed at a
             // time, so a second click replaces the start time.
             Ping = Module1.timeGetTime();
-            UDP.BeginSend(array2, 1, MemberList[num].IP_EP, new AsyncCallback(SendPackets), UDP);
+            UDP.BeginSend(new byte[1], 1, MemberList[listBoxMember.SelectedIndex].IP_EP, new AsyncCallback(SendPackets), UDP);
         }
 
         private void contextMenuStripMember_Opening(object sender, System.ComponentModel.CancelEventArgs e)
@@ -1476,18 +1433,12 @@ namespace MTSP
 
         private void MainForm_DragEnter(object sender, DragEventArgs e)
         {
-            FileVersionInfo fileVersionInfo;
-            string extension;
-            string[] files = null;
-            extension = null;
-            fileVersionInfo = null;
-
             e.Effect = DragDropEffects.None;
             if (e.Data.GetDataPresent(DataFormats.FileDrop))
             {
-                files = (string[])e.Data.GetData(DataFormats.FileDrop, false);
+                string[] files = (string[])e.Data.GetData(DataFormats.FileDrop, false);
                 // Only the first dropped file is checked.
-                extension = Path.GetExtension(files[0]).ToLower();
+                string extension = Path.GetExtension(files[0]).ToLower();
 
                 if (extension == ".mtr")
                 {
@@ -1497,7 +1448,7 @@ namespace MTSP
                 // listed strings.
                 if (extension == ".exe")
                 {
-                    fileVersionInfo = FileVersionInfo.GetVersionInfo(files[0]);
+                    FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(files[0]);
                     if (fileVersionInfo.FileDescription == "２Ｄ格闘ツクール2nd." || fileVersionInfo.FileDescription == "２Ｄ格闘ツクール９５")
                     {
                         e.Effect = DragDropEffects.All;
