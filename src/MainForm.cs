@@ -805,40 +805,40 @@ namespace MTSP
                 {
                     // 65535 marks a player with no pending value, so P must start at 65535 before
                     // the first call.
-                    if (ri->P[(int)ri->CURRENT] == 65535)
+                    if (ri->P[ri->CURRENT] == 65535)
                     {
-                        ri->P[(int)ri->CURRENT] = input;
+                        ri->P[ri->CURRENT] = input;
                     }
                     else
                     {
                         // The RLE byte counts repeats after the first frame, so a one-frame run is
                         // written with count 0.
-                        if (input == ri->P[(int)ri->CURRENT])
+                        if (input == ri->P[ri->CURRENT])
                         {
                             // At 255 repeats the run is written as 256 frames, and the counter
                             // restarts at 0 for the current frame, which begins a new run of the
                             // same value.
-                            if (ri->RLE[(int)ri->CURRENT] == 255)
+                            if (ri->RLE[ri->CURRENT] == 255)
                             {
                                 // Each entry is the value with bit 11 set for player CURRENT 1,
                                 // then the count byte. Inputs must stay below 0x800 to keep the
                                 // player tag readable. Value 0x0010 for player 1 held three frames
                                 // is written as 0x0810 and 2.
-                                bw.Write((ushort)(ri->P[(int)ri->CURRENT] | ri->CURRENT << 11));
-                                bw.Write(ri->RLE[(int)ri->CURRENT]);
-                                ri->RLE[(int)ri->CURRENT] = 0;
+                                bw.Write((ushort)(ri->P[ri->CURRENT] | ri->CURRENT << 11));
+                                bw.Write(ri->RLE[ri->CURRENT]);
+                                ri->RLE[ri->CURRENT] = 0;
                             }
                             else
                             {
-                                ri->RLE[(int)ri->CURRENT] = (byte)(ri->RLE[(int)ri->CURRENT] + 1);
+                                ri->RLE[ri->CURRENT] = (byte)(ri->RLE[ri->CURRENT] + 1);
                             }
                         }
                         else
                         {
-                            bw.Write((ushort)(ri->P[(int)ri->CURRENT] | ri->CURRENT << 11));
-                            bw.Write(ri->RLE[(int)ri->CURRENT]);
-                            ri->P[(int)ri->CURRENT] = input;
-                            ri->RLE[(int)ri->CURRENT] = 0;
+                            bw.Write((ushort)(ri->P[ri->CURRENT] | ri->CURRENT << 11));
+                            bw.Write(ri->RLE[ri->CURRENT]);
+                            ri->P[ri->CURRENT] = input;
+                            ri->RLE[ri->CURRENT] = 0;
                         }
                     }
                     // Each player's final pending run stays in ri and is not written by this
@@ -951,10 +951,10 @@ namespace MTSP
             switch (MemberList[0].STATE)
             {
                 case 3u:
-                    ChangeState((byte)0);
+                    ChangeState(0);
                     break;
                 case 4u:
-                    ChangeState((byte)1);
+                    ChangeState(1);
                     break;
             }
 
@@ -1051,21 +1051,21 @@ namespace MTSP
             switch (ListView)
             {
                 case MainForm.LIST_VIEW.LIST_NAME_ONLY:
-                    listBoxMember.Items.Add((object)info.NAME);
+                    listBoxMember.Items.Add(info.NAME);
                     break;
                 case MainForm.LIST_VIEW.LIST_COMMENT_FIRST:
                     // An empty comment shows as "◆", so every member still takes one row.
                     if (info.COMMENT.Length > 0)
                     {
-                        listBoxMember.Items.Add((object)info.COMMENT);
+                        listBoxMember.Items.Add(info.COMMENT);
                     }
                     else
                     {
-                        listBoxMember.Items.Add((object)"◆");
+                        listBoxMember.Items.Add("◆");
                     }
                     break;
                 case MainForm.LIST_VIEW.LIST_COMMENT_ONLY:
-                    listBoxMember.Items.Add((object)"◆");
+                    listBoxMember.Items.Add("◆");
                     break;
             }
         }
@@ -1143,7 +1143,7 @@ namespace MTSP
 
             try
             {
-                brush = new System.Drawing.SolidBrush(NameColor[(int)MemberList[e.Index].TYPE]);
+                brush = new System.Drawing.SolidBrush(NameColor[MemberList[e.Index].TYPE]);
                 // State 1 uses StateRectColor[0], state 2 uses [1], and states 3 and 4 both use
                 // [2]. Any other state draws the normal background.
                 switch (MemberList[e.Index].STATE)
@@ -1171,7 +1171,7 @@ namespace MTSP
                         }
                         break;
                 }
-                e.Graphics.DrawString(listBoxMember.Items[e.Index].ToString(), e.Font, brush, (RectangleF)e.Bounds);
+                e.Graphics.DrawString(listBoxMember.Items[e.Index].ToString(), e.Font, brush, e.Bounds);
                 brush.Dispose();
                 e.DrawFocusRectangle();
             }
@@ -1188,7 +1188,7 @@ namespace MTSP
             if (Option == null || Option.IsDisposed)
             {
                 Option = new OptionForm();
-                Option.Show((System.Windows.Forms.IWin32Window)this);
+                Option.Show(this);
                 return;
             }
             Option.Activate();
@@ -1346,7 +1346,7 @@ namespace MTSP
                 return;
             }
 
-            int state = (int)MemberList[0].STATE;
+            uint state = MemberList[0].STATE;
             byte[] packet = new byte[3];
             // Spectating can start only from state 0 or 1, which map to 3 or 4. In any other
             // state, this item stops spectating.
@@ -1354,11 +1354,11 @@ namespace MTSP
             {
                 if (state == 0)
                 {
-                    ChangeState((byte)3);
+                    ChangeState(3);
                 }
                 if (state == 1)
                 {
-                    ChangeState((byte)4);
+                    ChangeState(4);
                 }
 
                 WatchTarget = MemberList[listBoxMember.SelectedIndex].IP_EP;
@@ -1402,7 +1402,7 @@ namespace MTSP
                 return;
             }
 
-            int state = (int)MemberList[listBoxMember.SelectedIndex].STATE;
+            uint state = MemberList[listBoxMember.SelectedIndex].STATE;
             toolStripMenuItemVS.Enabled = false;
             toolStripMenuItemWatch.Enabled = true;
             toolStripMenuItemPing.Enabled = true;
@@ -2668,7 +2668,7 @@ namespace MTSP
                 NetVS = null;
                 return;
             }
-            ChangeState((byte)2);
+            ChangeState(2);
             SpectacleThread = new Thread(Spectacle);
             SpectacleThread.IsBackground = true;
             SpectacleThread.Start();
