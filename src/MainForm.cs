@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Text;
-using System.Runtime.InteropServices;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -793,7 +792,7 @@ namespace MTSP
         /// When P1ID is 51, each call writes one raw ushort. Otherwise calls alternate between two
         /// players through CURRENT and are run-length encoded per player.
         /// </summary>
-        private unsafe void RecordInput(ushort input, BinaryWriter bw, _REPLAY_INFO* ri, [MarshalAs(UnmanagedType.U1)] bool send_packet)
+        private unsafe void RecordInput(ushort input, BinaryWriter bw, _REPLAY_INFO* ri, bool send_packet)
         {
             if (bw != null)
             {
@@ -906,7 +905,7 @@ namespace MTSP
             }
         }
 
-        protected void QuitWatch([MarshalAs(UnmanagedType.U1)] bool send_packet)
+        protected void QuitWatch(bool send_packet)
         {
             // WaitingWatch 2 means the game thread is blocked waiting on WatchHistory.
             if (WaitingWatch > 0u && GameThread != null && GameThread.IsAlive)
@@ -1075,7 +1074,7 @@ namespace MTSP
         /// or refreshing. With auto_change true, the view toggles between names and comment-first.
         /// With false, the rows are only rewritten.
         /// </summary>
-        protected void ChangeListView([MarshalAs(UnmanagedType.U1)] bool auto_change)
+        protected void ChangeListView(bool auto_change)
         {
             listBoxMember.SelectedIndex = -1;
 
