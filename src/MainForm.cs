@@ -848,7 +848,7 @@ namespace MTSP
 
             if (send_packet && UDP != null)
             {
-                Monitor.Enter(MainForm.InputHistory);
+                Monitor.Enter(InputHistory);
                 try
                 {
                     // InputHistory is a ring indexed by frame number, and readers must take the
@@ -858,7 +858,7 @@ namespace MTSP
                 }
                 finally
                 {
-                    Monitor.Exit(MainForm.InputHistory);
+                    Monitor.Exit(InputHistory);
                 }
             }
         }
@@ -874,7 +874,7 @@ namespace MTSP
             {
                 for (int i = 1; i < MemberList.Count; i++)
                 {
-                    MainForm.MemberInfo member = MainForm.MemberList[i];
+                    MainForm.MemberInfo member = MemberList[i];
                     if (received_id != member.ID)
                     {
                         // All sends share one buffer, which must not change until the sends
@@ -918,14 +918,14 @@ namespace MTSP
 
                 if (deadlocked)
                 {
-                    Monitor.Enter(MainForm.WatchHistory);
+                    Monitor.Enter(WatchHistory);
                     try
                     {
-                        Monitor.Pulse(MainForm.WatchHistory);
+                        Monitor.Pulse(WatchHistory);
                     }
                     finally
                     {
-                        Monitor.Exit(MainForm.WatchHistory);
+                        Monitor.Exit(WatchHistory);
                     }
                 }
                 QuitGame();
@@ -1003,7 +1003,7 @@ namespace MTSP
                         // The caret moves to the end so the colors apply to the appended text and
                         // not to any selection the user has made.
                         richTextBoxLog.SelectionStart = richTextBoxLog.TextLength;
-                        richTextBoxLog.SelectionColor = MainForm.TalkMessageColor;
+                        richTextBoxLog.SelectionColor = TalkMessageColor;
                         // The timestamp always uses TalkMessageColor, and only the message text
                         // uses the given color.
                         richTextBoxLog.AppendText(DateTime.Now.ToString("[HH:mm:ss] "));
