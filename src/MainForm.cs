@@ -723,7 +723,6 @@ namespace MTSP
 
             try
             {
-                bool send;
                 // The new input is stored DELAY slots ahead of the read position and the slot at
                 // L_READ is returned, so input takes effect DELAY frames after it is pressed. With
                 // L_READ 10, DELAY 4 and a ring of 64, the write lands in slot 14 and slot 10 is
@@ -732,7 +731,7 @@ namespace MTSP
                 NetVS.LOCAL[(int)((uint)(NetVS.L_READ + (int)NetVS.DELAY) % (uint)NetVS.LOCAL.Length)] = input;
                 input = NetVS.LOCAL[NetVS.L_READ];
 
-                send = true;
+                bool send = true;
                 // INTERVAL 0 sends every frame. INTERVAL 1 skips one frame in every INTERVAL2;
                 // with INTERVAL2 4, frames 3, 7 and 11 go unsent, and INTERVAL2 must then be
                 // nonzero. A larger INTERVAL sends only on frames that are multiples of it.
